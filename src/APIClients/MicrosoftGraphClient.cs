@@ -37,6 +37,7 @@ namespace AzureCatalogSynchLib.APIClients
 			// The v1.0 version is forced whenever the configured URL points at the older
 			// graph.windows.net host; otherwise the configured version is used.
 			GraphVersion = settings.WinGraphUrl.Contains("graph.windows.net") ? "v1.0" : settings.GraphVersion;
+			WinGraphUrl = settings.WinGraphUrl.Contains("graph.windows.net") ? "https://graph.microsoft.com" : settings.WinGraphUrl;
 			ConsistencyLevelHeader = settings.ConsistencyLevelHeader;
 			Fields = settings.ContactFields.Keys.ToList();
 			DaysToFetch = settings.DaysToFetch;
