@@ -9,7 +9,7 @@ cd "$(dirname "$0")"
 mkdir -p certs
 
 if [ ! -f certs/localhost.crt ]; then
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost" \
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost/OU=AzureCatalogSynch stubs $(date +%s)" \
         -addext "subjectAltName=DNS:localhost" -keyout certs/localhost.key -out certs/localhost.crt
 fi
 cp certs/localhost.crt /usr/local/share/ca-certificates/azurecatalogsynch-stubs.crt

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace AzureCatalogSynchLib.Tests
@@ -52,7 +53,7 @@ namespace AzureCatalogSynchLib.Tests
             .ToDictionary(e => (string)e["Id"], e => (string)e["Subject"]);
 
         [Fact]
-        public void ServiceSynchsContactsCalendarsAndTheirDeltaIntoTheCatalogue()
+        public void ServiceSynchsContactsCalendarsAndDeltaThenFollowsReloadedSettings()
         {
             var events = new List<object> { Event("E1", "Customer call", 1), Event("E2", "Doctor", 2, "private"), Event("E3", "Review", 3) };
             WriteData(events);
@@ -81,6 +82,16 @@ namespace AzureCatalogSynchLib.Tests
                 {
                     Assert.Contains($"POST /12345/catalog/calendars/{method} -> 200", _stub.Requests);
                 }
+
+                // Reloaded settings: the daily full synch a few seconds from now, contacts only
+                settings.UserSynchTime = DateTime.Now.AddSeconds(3);
+                settings.DailyFullSynch = true;
+                settings.SyncContactsOnly = true;
+                File.WriteAllText(Settings.FilePath, JsonConvert.SerializeObject(settings));
+                StubServer.WaitFor(() => _stub.Requests.Count(r => r.StartsWith("POST /12345/catalog/contacts/upload")) >= 2, "the daily full synch");
+                Thread.Sleep(settings.SynchInterval);
+                var sinceDailySynch = _stub.Requests.Reverse().TakeWhile(r => !r.StartsWith("GET /v1.0/users?"));
+                Assert.DoesNotContain(sinceDailySynch, r => r.Contains("calendar"));
             }
             finally
             {

@@ -28,19 +28,23 @@ namespace AzureCatalogSynchLib.Tests
         private static string Metadata(string key) => typeof(StubServer).Assembly
             .GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == key).Value;
 
+        private static readonly string Certs = Path.Combine(Metadata("StubsFolder"), "certs");
+
+        // The service's client certificate, where AuthClient looks for it; once for all stand-ins
+        static StubServer()
+        {
+            Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cert"));
+            File.Copy(Path.Combine(Certs, "SyncCert.pfx"), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cert", "SyncCert.pfx"), true);
+        }
+
         public StubServer()
         {
             Directory.CreateDirectory(Folder);
             WriteData(new { users = new object[0] });
 
-            // The service's client certificate, where AuthClient looks for it
-            var certs = Path.Combine(Metadata("StubsFolder"), "certs");
-            Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cert"));
-            File.Copy(Path.Combine(certs, "SyncCert.pfx"), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cert", "SyncCert.pfx"), true);
-
             _process = Process.Start(new ProcessStartInfo("dotnet",
                 $"\"{Metadata("StubsDll")}\" --urls https://localhost:{Port} --data \"{DataFile}\" --out \"{Folder}\" --pagesize 2 " +
-                $"--clientid {ClientId} --clientsecret {ClientSecret} --certs \"{certs}\"")
+                $"--clientid {ClientId} --clientsecret {ClientSecret} --certs \"{Certs}\"")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
