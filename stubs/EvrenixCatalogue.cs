@@ -98,12 +98,20 @@ namespace Stubs
             lock (_lock)
             {
                 apply();
-                File.WriteAllLines(Path.Combine(_outFolder, "contacts.csv"), _contacts);
-                File.WriteAllText(Path.Combine(_outFolder, "calendars.json"), JsonSerializer.Serialize(_calendars, new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+                WriteOutput("contacts.csv", string.Concat(_contacts.Select(c => c + Environment.NewLine)));
+                WriteOutput("calendars.json", JsonSerializer.Serialize(_calendars, new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
                 job = "job-" + ++_jobs;
             }
 
             return Results.Json(new { Code = 0, Message = "", Result = job });
+        }
+
+        // Written whole, so a reader never sees half a file
+        private void WriteOutput(string name, string text)
+        {
+            var path = Path.Combine(_outFolder, name);
+            File.WriteAllText(path + ".tmp", text);
+            File.Move(path + ".tmp", path, true);
         }
 
         // One row of the calendar CSV: cells split by ';', quoted by '"' with doubled quotes inside
