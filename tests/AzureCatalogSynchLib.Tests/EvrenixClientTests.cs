@@ -18,8 +18,6 @@ namespace AzureCatalogSynchLib.Tests
             _stub = stub;
         }
 
-        private int Count(string request) => _stub.Requests.Count(r => r.StartsWith(request));
-
         [Fact]
         public void EmptyClientSecretIsAMissingConfiguration()
         {
@@ -44,13 +42,13 @@ namespace AzureCatalogSynchLib.Tests
         public void TwoUploadsFetchOneToken()
         {
             var client = new EvrenixClient(_stub.Settings());
-            int tokens = Count("POST /oauth/token"), uploads = Count("POST /12345/catalog/contacts/upload");
+            int tokens = _stub.Count("POST /oauth/token"), uploads = _stub.Count("POST /12345/catalog/contacts/upload");
 
             client.SendContacts("anna@company.example;Anna", true);
             client.SendContacts("ola@company.example;Ola", true);
 
-            StubServer.WaitFor(() => Count("POST /12345/catalog/contacts/upload?replace=True -> 200") == uploads + 2, "the uploads");
-            Assert.Equal(tokens + 1, Count("POST /oauth/token -> 200"));
+            StubServer.WaitFor(() => _stub.Count("POST /12345/catalog/contacts/upload?replace=True -> 200") == uploads + 2, "the uploads");
+            Assert.Equal(tokens + 1, _stub.Count("POST /oauth/token -> 200"));
             Assert.Equal("ola@company.example;Ola", _stub.Output("contacts.csv").Trim());
         }
 

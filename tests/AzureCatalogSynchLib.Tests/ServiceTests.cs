@@ -88,7 +88,7 @@ namespace AzureCatalogSynchLib.Tests
                 settings.DailyFullSynch = true;
                 settings.SyncContactsOnly = true;
                 File.WriteAllText(Settings.FilePath, JsonConvert.SerializeObject(settings));
-                StubServer.WaitFor(() => _stub.Requests.Count(r => r.StartsWith("POST /12345/catalog/contacts/upload")) >= 2, "the daily full synch");
+                StubServer.WaitFor(() => _stub.Count("POST /12345/catalog/contacts/upload") >= 2, "the daily full synch");
                 Thread.Sleep(settings.SynchInterval);
                 var sinceDailySynch = _stub.Requests.Reverse().TakeWhile(r => !r.StartsWith("GET /v1.0/users?"));
                 Assert.DoesNotContain(sinceDailySynch, r => r.Contains("calendar"));

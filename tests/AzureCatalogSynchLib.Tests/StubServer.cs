@@ -67,6 +67,8 @@ namespace AzureCatalogSynchLib.Tests
 
         public void WriteData(object data) => File.WriteAllText(DataFile, JsonConvert.SerializeObject(data));
 
+        public int Count(string request) => Requests.Count(r => r.StartsWith(request));
+
         public string Output(string name) => File.Exists(Path.Combine(Folder, name)) ? File.ReadAllText(Path.Combine(Folder, name)) : "";
 
         public Settings Settings() => new Settings
