@@ -17,6 +17,7 @@ namespace SettingsHelper
             _watcher = new FileSystemWatcher(AppDomain.CurrentDomain.BaseDirectory, Settings.FileName);
             _watcher.Changed += (sender, e) => FileChanged?.Invoke(this, e);
             _watcher.Created += (sender, e) => FileChanged?.Invoke(this, e);
+            _watcher.Renamed += (sender, e) => FileChanged?.Invoke(this, e);
             _watcher.EnableRaisingEvents = true;
         }
     }

@@ -9,7 +9,7 @@ namespace AzureCatalogSynchLib.Tests
     public class SettingsTests
     {
         [Fact]
-        public void WritingTheSettingsFileRaisesFileChangedAndLoadReadsTheNewValues()
+        public void WritingOrMovingOverTheSettingsFileRaisesFileChangedAndLoadReadsTheNewValues()
         {
             File.Delete(Settings.FilePath);
             Assert.Null(Settings.Load());
@@ -24,10 +24,19 @@ namespace AzureCatalogSynchLib.Tests
                 var settings = Settings.Load();
                 Assert.Equal(1234, settings.SynchInterval);
                 Assert.Equal(new[] { "mail" }, settings.ContactFields.Keys);
+
+                // Replaced by a rename, as sed -i, mv and editors that save through a temporary file do
+                Thread.Sleep(1000);
+                changed.Reset();
+                File.WriteAllText(Settings.FilePath + ".tmp", "{ \"SynchInterval\": 5678 }");
+                File.Replace(Settings.FilePath + ".tmp", Settings.FilePath, null);
+                Assert.True(changed.Wait(10000));
+                Assert.Equal(5678, Settings.Load().SynchInterval);
             }
             finally
             {
                 File.Delete(Settings.FilePath);
+                File.Delete(Settings.FilePath + ".tmp");
             }
         }
     }
