@@ -2,6 +2,8 @@
 // MicrosoftGraphClient makes, over a JSON data file that is read again on every request:
 // { "users": [ {graph user}, ... ], "events": { "userPrincipalName": [ {graph event}, ... ] } }.
 // An event's start or end dateTime may be written as "+N" days from today, e.g. "+1T09:00:00".
+// Users and events come in pages of the page size given at start, each with an absolute
+// "@odata.nextLink" until the last; the last calendar page carries the "@odata.deltaLink".
 // Only tokens issued by the Azure login stand-in are accepted.
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -20,6 +22,9 @@ namespace Stubs
         private readonly ConcurrentDictionary<string, DeltaState> _deltas = new ConcurrentDictionary<string, DeltaState>();
 
         private record DeltaState(string User, DateTime Start, DateTime End, Dictionary<string, string> Seen);
+
+        // skip token -> the events still to send in a round and the delta link that ends it
+        private readonly ConcurrentDictionary<string, (List<JsonNode> Events, string DeltaLink)> _pages = new ConcurrentDictionary<string, (List<JsonNode>, string)>();
 
         public Graph(string dataFile, int pageSize, TokenIssuer tokens)
         {
@@ -87,6 +92,12 @@ namespace Stubs
             var query = Query(request);
             DeltaState state;
 
+            if (query.TryGetValue("$skiptoken", out var skip))
+            {
+                return _pages.TryRemove(skip, out var rest) ? CalendarPage(request, rest.Events, rest.DeltaLink)
+                    : Results.Json(new { error = new { code = "SyncStateNotFound", message = "Unknown skip token" } }, statusCode: 410);
+            }
+
             if (query.TryGetValue("$deltatoken", out var token))
             {
                 if (!_deltas.TryGetValue(token, out state))
@@ -121,12 +132,27 @@ namespace Stubs
 
             var newToken = Guid.NewGuid().ToString("N");
             _deltas[newToken] = state with { Seen = seen };
+            return CalendarPage(request, changes.ToList(), $"{BaseUrl(request)}?$deltatoken={newToken}");
+        }
+
+        private IResult CalendarPage(HttpRequest request, List<JsonNode> events, string deltaLink)
+        {
             var page = new JsonObject
             {
                 ["@odata.context"] = BaseUrl(request),
-                ["value"] = changes,
-                ["@odata.deltaLink"] = $"{BaseUrl(request)}?$deltatoken={newToken}"
+                ["value"] = new JsonArray(events.Take(_pageSize).Select(e => e.DeepClone()).ToArray())
             };
+
+            if (events.Count > _pageSize)
+            {
+                var skip = Guid.NewGuid().ToString("N");
+                _pages[skip] = (events.Skip(_pageSize).ToList(), deltaLink);
+                page["@odata.nextLink"] = $"{BaseUrl(request)}?$skiptoken={skip}";
+            }
+            else
+            {
+                page["@odata.deltaLink"] = deltaLink;
+            }
 
             return Results.Text(page.ToJsonString(), "application/json");
         }

@@ -2,7 +2,7 @@
 // the Azure login, Microsoft Graph, and the Evrenix sign-in and catalogue. https on localhost
 // with the certificate that setup.sh makes.
 // Arguments: --urls https://localhost:PORT --data GRAPH_DATA_FILE --out OUTPUT_FOLDER
-//            --pagesize N --clientid ID --clientsecret SECRET [--certs FOLDER]
+//            --pagesize N --clientid ID --clientsecret SECRET [--appid AZURE_APP_ID] [--certs FOLDER]
 using System.Security.Cryptography.X509Certificates;
 using Stubs;
 
@@ -22,7 +22,7 @@ app.Use(async (context, next) =>
 
 var azureTokens = new TokenIssuer();
 var evrenixTokens = new TokenIssuer();
-AzureLogin.Map(app, azureTokens);
+AzureLogin.Map(app, azureTokens, config["appid"]);
 new Graph(config["data"], int.Parse(config["pagesize"] ?? "100"), azureTokens).Map(app);
 EvrenixSignIn.Map(app, config["clientid"], config["clientsecret"], evrenixTokens);
 new EvrenixCatalogue(config["out"], evrenixTokens).Map(app);

@@ -13,7 +13,8 @@ cp "$stubs/Settings.json" "$service/Settings.json"
 cp "$stubs/certs/SyncCert.pfx" "$service/cert/SyncCert.pfx"
 
 dotnet "$stubs/bin/Debug/net10.0/Stubs.dll" --urls https://localhost:5443 --data "$stubs/graph-data.json" \
-    --out "$stubs/out" --pagesize 100 --clientid azurecatalogsynch --clientsecret stub-client-secret --certs "$stubs/certs" &
+    --out "$stubs/out" --pagesize 100 --clientid azurecatalogsynch --clientsecret stub-client-secret \
+    --appid 11111111-2222-3333-4444-555555555555 --certs "$stubs/certs" &
 stub=$!
 until (exec 3<>/dev/tcp/localhost/5443) 2>/dev/null; do sleep 0.5; done
 

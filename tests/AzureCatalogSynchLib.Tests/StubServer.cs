@@ -17,7 +17,7 @@ namespace AzureCatalogSynchLib.Tests
     /// </summary>
     public sealed class StubServer : IDisposable
     {
-        public const string ClientId = "test-client", ClientSecret = "test-secret";
+        public const string ClientId = "test-client", ClientSecret = "test-secret", ApplicationId = "11111111-2222-3333-4444-555555555555";
 
         private readonly Process _process;
         public readonly ConcurrentQueue<string> Requests = new ConcurrentQueue<string>();
@@ -44,7 +44,7 @@ namespace AzureCatalogSynchLib.Tests
 
             _process = Process.Start(new ProcessStartInfo("dotnet",
                 $"\"{Metadata("StubsDll")}\" --urls https://localhost:{Port} --data \"{DataFile}\" --out \"{Folder}\" --pagesize 2 " +
-                $"--clientid {ClientId} --clientsecret {ClientSecret} --certs \"{Certs}\"")
+                $"--clientid {ClientId} --clientsecret {ClientSecret} --appid {ApplicationId} --certs \"{Certs}\"")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
@@ -82,7 +82,7 @@ namespace AzureCatalogSynchLib.Tests
             WinGraphUrl = $"https://localhost:{Port}",
             WinLoginUrl = $"https://localhost:{Port}",
             CompanyDomain = "company.example",
-            ApplicationID = "11111111-2222-3333-4444-555555555555",
+            ApplicationID = ApplicationId,
             CertName = "SyncCert.pfx",
             CertPassword = "stub-cert-password"
         };
