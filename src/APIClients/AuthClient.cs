@@ -74,8 +74,8 @@ namespace AzureCatalogSynchLib.APIClients
         {
             get
             {
-                // RetrieveAzureAccessToken never sets _azureAccessTokenExpiry, so this branch runs
-                // on every read and null can be returned after a failed login.
+                // Expiry is set by each successful login, so null can be returned after a failed
+                // one and the next read tries again.
                 if (DateTime.UtcNow > _azureAccessTokenExpiry)
                 {
                     _log.Debug("Azure Access Token has expired, retrieving new one...");
@@ -182,8 +182,9 @@ namespace AzureCatalogSynchLib.APIClients
                 var msalResponse = app.AcquireTokenForClient(new List<string>()
                 {
                     tokenUri.Uri.ToString()
-                }).ExecuteAsync().Result;
+                }).ExecuteAsync().GetAwaiter().GetResult();
         
+                _azureAccessTokenExpiry = msalResponse.ExpiresOn.UtcDateTime.AddMinutes(-5);
                 return msalResponse.AccessToken;
             }
             catch (MsalServiceException e)

@@ -176,7 +176,8 @@ namespace AzureCatalogSynchLib.APIClients
 
         /// <summary>
         /// Starts change tracking for one user over a window from now to now + DaysToFetch. The
-        /// delta link from the response replaces any stored one, even when it is null.
+        /// delta link from the response replaces any stored one, even when it is null; a skip link
+        /// is followed, and its last page stores the delta link.
         /// </summary>
         private List<Object> GetUserCalendar(string userId, DateTime startDateTime, DateTime endDateTime)
         {
@@ -206,9 +207,12 @@ namespace AzureCatalogSynchLib.APIClients
             }
 
             _log.Debug("Retrieved " + eventList.Count.ToString() + " events for " + userId);
+            if (nextLink != null)
+            {
+                eventList.AddRange(GetUserCalendarDelta(userId, nextLink));
+            }
 
-            // Only this page is counted. The skip link is read but never followed, so events
-            // beyond this page are not fetched.
+            // The events of every page are counted; the skip link's pages store the last delta link.
             if (eventList.Count >= 200)
             {
                 _log.Warn("Maximum amount of allowed events (200) exceeded for " + userId);
@@ -248,6 +252,10 @@ namespace AzureCatalogSynchLib.APIClients
             }
 
             _log.Debug("Retrieved " + eventList.Count.ToString() + " events for " + userId);
+            if (nextLink != null)
+            {
+                eventList.AddRange(GetUserCalendarDelta(userId, nextLink));
+            }
 
             return eventList;
         }

@@ -161,19 +161,20 @@ namespace AzureCatalogSynchLib.APIClients
 			var response = GetResponseAsync(requestUrl);
 			var events = JsonConvert.DeserializeObject<GetCalendarResponse>(response)?.Events?.ToList() ?? new List<dynamic>();
 			string deltaLink = JsonConvert.DeserializeObject<GetCalendarResponse>(response)?.deltaLink?.ToString() ?? null;
-			string skipLink = JsonConvert.DeserializeObject<GetCalendarResponse>(response)?.SkipLink?.ToString() ?? null;
+			string skipLink = JsonConvert.DeserializeObject<GetCalendarResponse>(response)?.NextLink?.ToString() ?? null;
 
 			// A full fetch always overwrites the stored link, even with null when the response
-			// carried none.
+			// carried none; the pages behind a skip link then store the link of the last one.
 			if (!deltaLinks.ContainsKey(userId))
 				deltaLinks.Add(userId, deltaLink);
 			else
 				deltaLinks[userId] = deltaLink;
 
 			_log.Debug("Retrieved " + events.Count.ToString() + " events for " + userId);
+			if (skipLink != null)
+				events.AddRange(GetUserCalendarDelta(userId, skipLink));
 
-			// This only warns; events beyond what the single response returned are not fetched
-			// here.
+			// This only warns; the events of every page are returned.
 			if(events.Count >= 200)
 				_log.Warn("Maximum amount of allowed events (200) exceeded for " + userId);
 
@@ -189,7 +190,7 @@ namespace AzureCatalogSynchLib.APIClients
 			var response = GetResponseAsync(requestUrl);
 			var events = JsonConvert.DeserializeObject<GetCalendarResponse>(response)?.Events?.ToList() ?? new List<dynamic>();
 			string deltaLink = JsonConvert.DeserializeObject<GetCalendarResponse>(response)?.deltaLink?.ToString() ?? null;
-			string skipLink = JsonConvert.DeserializeObject<GetCalendarResponse>(response)?.SkipLink?.ToString() ?? null;
+			string skipLink = JsonConvert.DeserializeObject<GetCalendarResponse>(response)?.NextLink?.ToString() ?? null;
 
 			// dont update links if the call was to a skiplink
 			if (deltaLink != null)
@@ -201,6 +202,8 @@ namespace AzureCatalogSynchLib.APIClients
 			}
 
 			_log.Debug("Retrieved " + events.Count.ToString() + " events for " + userId);
+			if (skipLink != null)
+				events.AddRange(GetUserCalendarDelta(userId, skipLink));
 
 			return events;
 		}

@@ -11,7 +11,7 @@ namespace AzureCatalogSynchLib.Models
         /// <summary>
         /// Odata context
         /// </summary>
-        [JsonProperty("odata.context")]
+        [JsonProperty("@odata.context")]
         public string Context { get; set; }
 
         /// <summary>
