@@ -96,9 +96,8 @@ namespace AzureCatalogSynchLib.HelperClasses
                         return strValue ?? "";
                     });
 
-                    // User cells are joined as they are, with no quoting, even though a quote
-                    // character is passed in.
-                    sb.AppendLine(string.Join(delimiterValue, cells));
+                    // Each cell is quoted with the quote character passed in.
+                    sb.AppendLine(string.Join(delimiterValue, cells.Select(cell => CsvQuote(cell, quotationValue))));
                 }catch(Exception ex)
                 {
                     _log.Error(string.Format("Error when formatting user: {0}", ex));
@@ -140,6 +139,7 @@ namespace AzureCatalogSynchLib.HelperClasses
                                 //Quote from Microsoft:Occurrence--An instance of a recurring series. This is modified from the original singleInstance of that series, but is still part of that series.
                                 //But changing occurrence to master, will flush-out TimeShift-issue.
                                 string ocid = Convert.ToString(evt.GetValue("seriesMasterId"));
+                                master = evt;   // written as it is when its master was not collected
                                 if (things.ContainsKey(ocid))
                                 {
                                     // The stored master object itself is changed, so every later
@@ -261,6 +261,7 @@ namespace AzureCatalogSynchLib.HelperClasses
                                 //Quote from Microsoft: Occurrence--An instance of a recurring series. This is modified from the original
                                 //singleInstance of that series, but is still part of that series.
                                 string ocid = Convert.ToString(evt.GetValue("seriesMasterId"));
+                                master = evt;   // written as it is when its master was not collected
                                 if (things.ContainsKey(ocid))
                                 {
                                     master = things[ocid];
@@ -333,7 +334,7 @@ namespace AzureCatalogSynchLib.HelperClasses
                 if (!fieldNames[i].StartsWith("\""))
                 {
                     sb.Append(fieldNames[i]);
-                    if (i < fieldNames.Length - 1)
+                    if (fieldNames.Skip(i + 1).Any(name => !name.StartsWith("\"")))
                     {
                         sb.Append(',');
                     }
@@ -343,11 +344,11 @@ namespace AzureCatalogSynchLib.HelperClasses
             if (contactFilter != null && contactFilter.Length > 0)
             {
                 sb.Append("&");
-                // A filter given without the $filter keyword has it added in front; a filter that
-                // already contains it is appended as is.
+                // A filter given without the $filter keyword has "$filter=" added in front; a filter
+                // that already contains it is appended as is.
                 if (!contactFilter.Contains("$filter"))
                 {
-                    sb.Append("$filter");
+                    sb.Append("$filter=");
                 }
 
                 sb.Append(contactFilter);

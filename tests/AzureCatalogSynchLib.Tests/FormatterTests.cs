@@ -47,13 +47,13 @@ namespace AzureCatalogSynchLib.Tests
         }
 
         [Fact]
-        public void UserCsvHasAColumnPerContactFieldIndex()
+        public void UserCsvHasAQuotedColumnPerContactFieldIndex()
         {
             var users = JsonConvert.DeserializeObject<GetUserResponse>(
-                "{\"value\":[{\"userPrincipalName\":\"" + User + "\",\"businessPhones\":[\"+47 111\",\"+47 222\"]}]}").Users;
-            var fields = new Dictionary<string, int> { { "userPrincipalName", 1 }, { "\"Azure AD\"", 2 }, { "businessPhones", 4 } };
+                "{\"value\":[{\"userPrincipalName\":\"" + User + "\",\"businessPhones\":[\"+47 111\",\"+47 222\"],\"jobTitle\":\"Sales; Nordic\"}]}").Users;
+            var fields = new Dictionary<string, int> { { "userPrincipalName", 1 }, { "\"Azure AD\"", 2 }, { "businessPhones", 4 }, { "jobTitle", 5 } };
 
-            Assert.Equal(new[] { User + ";Azure AD;;+47 111" }, Rows(Formatter.FormatUsersAsCSV(users, fields, ";", "")));
+            Assert.Equal(new[] { "\"" + User + "\";\"Azure AD\";\"\";\"+47 111\";\"Sales; Nordic\"" }, Rows(Formatter.FormatUsersAsCSV(users, fields, ";", "\"")));
         }
 
         [Fact]
@@ -66,6 +66,19 @@ namespace AzureCatalogSynchLib.Tests
             var csv = Formatter.FormatCalendars(Calendar(Event("M", "seriesMaster"), occurrence), RowFields, new Dictionary<string, string>(), ";", "\"", false, false);
 
             Assert.Equal(new[] { "\"" + User + "\";\"O1\";\"Subject M\";\"2026-01-06T09:00:00+00:00\";\"2026-01-06T09:15:00+00:00\"" }, Rows(csv));
+        }
+
+        [Fact]
+        public void OccurrenceWithoutItsSeriesMasterIsWrittenAsItIs()
+        {
+            var calendar = Calendar(Event("O1", "occurrence", extra: ",\"seriesMasterId\":\"M\""), Event("N"),
+                Event("O2", "occurrence", extra: ",\"seriesMasterId\":\"M\""));
+
+            var csv = Formatter.FormatCalendars(calendar, RowFields, new Dictionary<string, string>(), ";", "\"", false, false);
+            var split = Formatter.FormatCalendarsAsDictionary(calendar, ServiceFields, new Dictionary<string, string>(), "", false, false);
+
+            Assert.Equal(new[] { "O1", "N", "O2" }, Rows(csv).Select(r => r.Split(';')[1].Trim('"')));
+            Assert.Equal(new[] { "O1", "N", "O2" }, split[CDState.Add].Select(a => a.ExternalCalendarId));
         }
 
         [Fact]
@@ -109,11 +122,11 @@ namespace AzureCatalogSynchLib.Tests
         }
 
         [Fact]
-        public void ContactFilterSelectsTheFieldsAndAddsFilterKeywordOnlyWhenMissing()
+        public void ContactFilterSelectsTheFieldsButNotConstantsAndAddsFilterKeywordOnlyWhenMissing()
         {
-            var fields = new Dictionary<string, int> { { "userPrincipalName", 1 }, { "mail", 2 } };
+            var fields = new Dictionary<string, int> { { "userPrincipalName", 1 }, { "mail", 2 }, { "\"Azure AD\"", 3 } };
 
-            Assert.Equal("?$select =userPrincipalName,mail&$filter=department eq 'Sales'", Formatter.FormatContactFilter(fields, "=department eq 'Sales'"));
+            Assert.Equal("?$select =userPrincipalName,mail&$filter=department eq 'Sales'", Formatter.FormatContactFilter(fields, "department eq 'Sales'"));
             Assert.Equal("?$select =userPrincipalName,mail&$filter=accountEnabled eq true", Formatter.FormatContactFilter(fields, "$filter=accountEnabled eq true"));
         }
     }
