@@ -117,7 +117,7 @@ namespace AzureCatalogSynchLib
 
                 // check for changes to the settings file
                 _filePersistence = new SettingsHelper.FilePersistence();
-                _filePersistence.FileChanged += (w, e) => { _settings = SettingsHelper.Settings.Load(); };
+                _filePersistence.FileChanged += (w, e) => { _settings = SettingsHelper.Settings.Load() ?? _settings; };
             }
             catch (Exception e)
             {
@@ -265,11 +265,11 @@ namespace AzureCatalogSynchLib
                         catch (Exception e)
                         {
                             _log.Error("Error when synching calendars from the graph: " + e.ToString());
+                            synched = true;
                         }
 
-                        // On an exception synched stays false, so the loop moves on to the next
-                        // batch rather than retrying the failed one; a call that keeps failing
-                        // keeps the loop running.
+                        // An exception ends the loop; users not reached yet have no delta link,
+                        // so the next delta synch fetches their calendars in full.
                         if (!synched)
                         {
                             skipValue += _settings.BatchSize;
@@ -327,6 +327,7 @@ namespace AzureCatalogSynchLib
                 catch (Exception e)
                 {
                     _log.Error("Error when getting delta events from the graph: " + e.ToString());
+                    synched = true;     // the users not reached are fetched at the next synch
                 }
 
                 if (!synched)
@@ -432,6 +433,9 @@ namespace AzureCatalogSynchLib
                         _senderActive = false;
                         // Manual reset event: without Reset the sender would spin continuously.
                         _tSenderMRE.Reset();        // wait for new data if none is present
+                        // data enqueued while the sender still looked active would wait otherwise
+                        if (_synchedUserQueue.Count > 0 | _synchedCalendarQueue.Count > 0 | _synchedDeltaEventQueue.Count > 0)
+                            _tSenderMRE.Set();
                     }
                 }
             }
@@ -459,7 +463,7 @@ namespace AzureCatalogSynchLib
 
                     if (users.Count > 0)
                     {
-                        string formattedUsers = Formatter.FormatUsersAsCSV(users, _settings.ContactFields, ";", "");
+                        string formattedUsers = Formatter.FormatUsersAsCSV(users, _settings.ContactFields, ";", "\"");
 
                         string result = _evrenixService.SendContacts(formattedUsers, true);      // do add
 

@@ -67,7 +67,7 @@ namespace AzureCatalogSynchLib.Tests
             try
             {
                 StubServer.WaitFor(() => Catalogue().Count > 0, "the full synch");
-                Assert.Equal(new[] { "Anna;anna@company.example;anna@company.example", "Ola;ola@company.example;ola@company.example" },
+                Assert.Equal(new[] { "\"Anna\";\"anna@company.example\";\"anna@company.example\"", "\"Ola\";\"ola@company.example\";\"ola@company.example\"" },
                     _stub.Output("contacts.csv").Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
                 Assert.Equal(new Dictionary<string, string> { { "E1", "Customer call" }, { "E3", "Review" } }, Catalogue());
 
@@ -82,6 +82,11 @@ namespace AzureCatalogSynchLib.Tests
                 {
                     Assert.Contains($"POST /12345/catalog/calendars/{method} -> 200", _stub.Requests);
                 }
+
+                // A settings file read while it is still empty leaves the settings in force
+                int deltas = _stub.Count($"GET /v1.0/users/{Anna}/calendarview/delta?$deltatoken");
+                File.WriteAllText(Settings.FilePath, "");
+                StubServer.WaitFor(() => _stub.Count($"GET /v1.0/users/{Anna}/calendarview/delta?$deltatoken") > deltas + 1, "a delta synch on the settings in force");
 
                 // Reloaded settings: the daily full synch a few seconds from now, contacts only
                 settings.UserSynchTime = DateTime.Now.AddSeconds(3);
