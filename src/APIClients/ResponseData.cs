@@ -1,19 +1,8 @@
 using System;
+using System.Runtime.Serialization;
 
 namespace AzureCatalogSynchLib.APIClients
 {
-    /// <summary>
-    /// Local marker attributes with the same names as the System.Runtime.Serialization ones; they
-    /// carry no serializer behaviour.
-    /// </summary>
-    internal class DataContractAttribute : Attribute
-    {
-    }
-
-    internal class DataMemberAttribute : Attribute
-    {
-    }
-
     /// <summary>
     /// Represents the recieved data from the Evrenix REST API validation
     /// </summary>
