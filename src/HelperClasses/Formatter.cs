@@ -121,7 +121,7 @@ namespace AzureCatalogSynchLib.HelperClasses
                 try
                 {
                     //Remove duplicate masters
-                    Dictionary<string, dynamic> things = new Dictionary<string, dynamic>();
+                    Dictionary<string, dynamic> seriesMasters = new Dictionary<string, dynamic>();
                     dynamic master = "";
                     foreach (var evt in calendar.Value)
                     {
@@ -130,9 +130,9 @@ namespace AzureCatalogSynchLib.HelperClasses
                         {
                             case "seriesmaster":
                                 string id = Convert.ToString(evt.GetValue("id"));
-                                if (!things.ContainsKey(id))
+                                if (!seriesMasters.ContainsKey(id))
                                 {
-                                    things.Add(id, evt);
+                                    seriesMasters.Add(id, evt);
                                 }
                                 continue;
                             case "occurrence": //2022-03-03 : Occurences should be replaced by master, because of the Time Shift-issue.
@@ -140,12 +140,12 @@ namespace AzureCatalogSynchLib.HelperClasses
                                 //But changing occurrence to master, will flush-out TimeShift-issue.
                                 string ocid = Convert.ToString(evt.GetValue("seriesMasterId"));
                                 master = evt;   // written as it is when its master was not collected
-                                if (things.ContainsKey(ocid))
+                                if (seriesMasters.ContainsKey(ocid))
                                 {
                                     // The stored master object itself is changed, so every later
                                     // occurrence of the series starts from the start, end and id
                                     // written here by the one before it.
-                                    master = things[ocid];
+                                    master = seriesMasters[ocid];
                                     master.start = evt.GetValue("start");
                                     master.end = evt.GetValue("end");
                                     master.id = evt.GetValue("id");
@@ -233,7 +233,7 @@ namespace AzureCatalogSynchLib.HelperClasses
                 try
                 {
                     //Remove duplicate masters
-                    Dictionary<string, dynamic> things = new Dictionary<string, dynamic>();
+                    Dictionary<string, dynamic> seriesMasters = new Dictionary<string, dynamic>();
                     dynamic master = "";
                     foreach (dynamic evt in calendar.Value)
                     {
@@ -249,9 +249,9 @@ namespace AzureCatalogSynchLib.HelperClasses
                         {
                             case "seriesmaster":
                                 string id = Convert.ToString(evt.GetValue("id"));
-                                if (!things.ContainsKey(id))
+                                if (!seriesMasters.ContainsKey(id))
                                 {
-                                    things.Add(id, evt);
+                                    seriesMasters.Add(id, evt);
                                 }
                                 // Series masters are only collected here and produce no row
                                 // themselves; the row comes from each occurrence that points to
@@ -262,9 +262,9 @@ namespace AzureCatalogSynchLib.HelperClasses
                                 //singleInstance of that series, but is still part of that series.
                                 string ocid = Convert.ToString(evt.GetValue("seriesMasterId"));
                                 master = evt;   // written as it is when its master was not collected
-                                if (things.ContainsKey(ocid))
+                                if (seriesMasters.ContainsKey(ocid))
                                 {
-                                    master = things[ocid];
+                                    master = seriesMasters[ocid];
                                     master.start = evt.GetValue("start");
                                     master.end = evt.GetValue("end");
                                     master.id = evt.GetValue("id");
@@ -482,10 +482,10 @@ namespace AzureCatalogSynchLib.HelperClasses
                         break;
                     case "lastModifiedDateTime":
                         // Created and modified times are always written with a +00:00 offset.
-                        strValue = FormatDateTime((DateTime)Convert.ToDateTime(evt.GetValue("lastModifiedDateTime")), "UTC");
+                        strValue = FormatDateTime(Convert.ToDateTime(evt.GetValue("lastModifiedDateTime")), "UTC");
                         break;
                     case "createdDateTime":
-                        strValue = FormatDateTime((DateTime)Convert.ToDateTime(evt.GetValue("createdDateTime")), "UTC");
+                        strValue = FormatDateTime(Convert.ToDateTime(evt.GetValue("createdDateTime")), "UTC");
                         break;
                     case "sensitivity":
                         if (evt.GetValue("sensitivity") == null)
