@@ -69,7 +69,7 @@ namespace AzureCatalogSynchLib.APIClients
             // The filter is appended directly after the version parameter, so a non-empty filter
             // has to begin with "&".
             string requestString = WinGraphUrl + "/" + companyDomain + "/users?" + GraphVersion + filter;
-            string responseString = GetResponseAsync(requestString, WinGraphUrl);
+            string responseString = GetResponse(requestString, WinGraphUrl);
 
             // A missing or empty body gives an empty list rather than null.
             List<Object> result = JsonConvert.DeserializeObject<GetUserResponse>(responseString)?.Users?.ToList() ?? new List<object>();
@@ -82,7 +82,7 @@ namespace AzureCatalogSynchLib.APIClients
                 // The next link comes back relative to the tenant, with its own query string, so
                 // the version is added with "&" rather than "?".
                 string nextRequestString = WinGraphUrl + "/" + companyDomain + "/" + nextLink + "&" + GraphVersion;
-                string nextResponseString = GetResponseAsync(nextRequestString, WinGraphUrl);
+                string nextResponseString = GetResponse(nextRequestString, WinGraphUrl);
 
                 List<Object> nextResult = JsonConvert.DeserializeObject<GetUserResponse>(nextResponseString)?.Users?.ToList() ?? new List<object>();
                 result.AddRange(nextResult);
@@ -134,7 +134,7 @@ namespace AzureCatalogSynchLib.APIClients
             {
                 dynamic user = users[i];
 
-                if ((string)Convert.ToString(user.GetValue("userPrincipalName")) != null)
+                if (Convert.ToString(user.GetValue("userPrincipalName")) != null)
                 {
                     string loginAs = Convert.ToString(user.GetValue("userPrincipalName"));
 
@@ -290,17 +290,17 @@ namespace AzureCatalogSynchLib.APIClients
         /// <summary>
         /// The full URL is given to the client here, so the request itself has no resource path.
         /// </summary>
-        private string GetResponseAsync(string requestString, string loginInstanceUrl)
+        private string GetResponse(string requestString, string loginInstanceUrl)
         {
             RestClient restClient = new RestClient(requestString);
             string accessToken = this.GetCertAccessToken(loginInstanceUrl);
             RestRequest restRequest = new RestRequest();
             restRequest.AddHeader("Authorization", "Bearer " + accessToken);
-            IRestResponse responseString = restClient.Execute(restRequest);
+            IRestResponse response = restClient.Execute(restRequest);
 
-            this.HandleResponse(requestString, responseString);
+            this.HandleResponse(requestString, response);
 
-            return responseString.Content;
+            return response.Content;
         }
 
         private string GetResponse(string baseUrl, string requestString, Dictionary<string, string> headers, string loginInstanceUrl)
@@ -313,17 +313,16 @@ namespace AzureCatalogSynchLib.APIClients
             {
                 restRequest.AddHeader(entry.Key, entry.Value);
             }
-            IRestResponse responseString = null;
-            responseString = restClient.ExecuteAsGet(restRequest, "GET");
+            IRestResponse response = restClient.ExecuteAsGet(restRequest, "GET");
 
-            this.HandleResponse(requestString, responseString);
+            this.HandleResponse(requestString, response);
 
-            if (responseString == null)
+            if (response == null)
             {
                 return null;
             }
 
-            return responseString.Content;
+            return response.Content;
         }
 
         /// <summary>

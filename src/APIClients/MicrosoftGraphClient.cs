@@ -55,7 +55,7 @@ namespace AzureCatalogSynchLib.APIClients
 		{
 			// Graph paging carries the filter in a fully-constructed next URL; do not append filter again on subsequent pages.
 			var requestUrl = $"{WinGraphUrl}/{GraphVersion}/users{filter}";
-			var response = GetResponseAsync(requestUrl);
+			var response = GetResponse(requestUrl);
 			var users = JsonConvert.DeserializeObject<GetUserResponse>(response)?.Users?.ToList() ?? new List<dynamic>();
 			var filteredUsers = CheckIfMailEnabled(users);
 			var nextLink = JsonConvert.DeserializeObject<GetUserResponse>(response)?.NextLink ?? null;
@@ -66,7 +66,7 @@ namespace AzureCatalogSynchLib.APIClients
 			// until no next link is returned.
 			while (nextLink != null)
 			{
-				response = GetResponseAsync(nextLink);
+				response = GetResponse(nextLink);
 				var newUsers = JsonConvert.DeserializeObject<GetUserResponse>(response)?.Users?.ToList() ?? new List<dynamic>();
 				users.AddRange(newUsers);
 				var newFilteredUsers = CheckIfMailEnabled(newUsers);
@@ -156,9 +156,7 @@ namespace AzureCatalogSynchLib.APIClients
 			// returns a delta link for later runs.
 			var requestUrl = $"{WinGraphUrl}/{GraphVersion}/users/{userId}/calendarview/delta?startDateTime={startDateTime:s}&endDateTime={endDateTime:s}";
 			_log.Debug($"Full sync - Getting calendar, path: {requestUrl}");
-			Dictionary<string, string> parameters = new Dictionary<string, string>();
-			parameters.Add("Prefer", "odata.track-changes");
-			var response = GetResponseAsync(requestUrl);
+			var response = GetResponse(requestUrl);
 			var events = JsonConvert.DeserializeObject<GetCalendarResponse>(response)?.Events?.ToList() ?? new List<dynamic>();
 			string deltaLink = JsonConvert.DeserializeObject<GetCalendarResponse>(response)?.deltaLink?.ToString() ?? null;
 			string skipLink = JsonConvert.DeserializeObject<GetCalendarResponse>(response)?.NextLink?.ToString() ?? null;
@@ -185,9 +183,7 @@ namespace AzureCatalogSynchLib.APIClients
 		{
 			var requestUrl = link;
 			_log.Debug($"Delta sync - Getting calendar, path: {requestUrl}");
-			Dictionary<string, string> parameters = new Dictionary<string, string>();
-			parameters.Add("Prefer", "odata.track-changes");
-			var response = GetResponseAsync(requestUrl);
+			var response = GetResponse(requestUrl);
 			var events = JsonConvert.DeserializeObject<GetCalendarResponse>(response)?.Events?.ToList() ?? new List<dynamic>();
 			string deltaLink = JsonConvert.DeserializeObject<GetCalendarResponse>(response)?.deltaLink?.ToString() ?? null;
 			string skipLink = JsonConvert.DeserializeObject<GetCalendarResponse>(response)?.NextLink?.ToString() ?? null;
@@ -215,7 +211,7 @@ namespace AzureCatalogSynchLib.APIClients
 			deltaLinks = new Dictionary<string, string>();
 		}
 
-		private string GetResponseAsync(string requestString)
+		private string GetResponse(string requestString)
 		{
 			var client = new RestSharp.RestClient(requestString);
 			ProxyHelper.ConfigureRestSharpProxy(client, _settings);
