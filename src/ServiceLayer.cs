@@ -260,7 +260,7 @@ namespace AzureCatalogSynchLib
                             }
 
 
-                            _log.Info($"Received " + userData.Count + " calendars with events");
+                            _log.Info("Received " + userData.Count + " calendars with events");
                         }
                         catch (Exception e)
                         {
@@ -368,7 +368,7 @@ namespace AzureCatalogSynchLib
                 // with UserSynchTime 02:00 is -75600000 ms, plus 86400000 gives 10800000 ms (3 h).
                 if (_lastFullSynch.Date == DateTime.Now.Date)
                 {
-                    timeToFullSynch += (double)(24 * 60 * 60 * 1000);       // add hours
+                    timeToFullSynch += 24 * 60 * 60 * 1000;       // add hours
                 }
                 else
                 {
@@ -444,7 +444,7 @@ namespace AzureCatalogSynchLib
         }
 
         /// <summary>
-        /// Formats and sends users using puzzelclient
+        /// Formats and sends users using the Evrenix client
         /// </summary>
         private static void SendUsers()
         {
@@ -478,7 +478,7 @@ namespace AzureCatalogSynchLib
         }
 
         /// <summary>
-        /// Formats and sends calendars with events using puzzelclient
+        /// Formats and sends calendars with events using the Evrenix client
         /// </summary>
         private static void SendCalendars()
         {
@@ -512,7 +512,7 @@ namespace AzureCatalogSynchLib
         }
 
         /// <summary>
-        /// Formats and sends calendars with delta events using puzzelclient
+        /// Formats and sends calendars with delta events using the Evrenix client
         /// </summary>
         private static void SendDeltaEvents()
         {
