@@ -76,7 +76,7 @@ namespace AzureCatalogSynchLib.APIClients
 
             List<Object> mailEnabledUsers = CheckIfMailEnabled(result);
 
-            string nextLink = JsonConvert.DeserializeObject<GetUserResponse>(responseString)?.NextLink ?? null;
+            string nextLink = JsonConvert.DeserializeObject<GetUserResponse>(responseString)?.NextLink;
             while (nextLink != null)
             {
                 // The next link comes back relative to the tenant, with its own query string, so
@@ -90,7 +90,7 @@ namespace AzureCatalogSynchLib.APIClients
                 List<Object> nextMailEnabledUsers = CheckIfMailEnabled(nextResult);
                 mailEnabledUsers.AddRange(nextMailEnabledUsers);
 
-                nextLink = JsonConvert.DeserializeObject<GetUserResponse>(nextResponseString)?.NextLink ?? null;
+                nextLink = JsonConvert.DeserializeObject<GetUserResponse>(nextResponseString)?.NextLink;
             }
 
             _log.Debug(result.Count.ToString() + " contacts received from graph in total. " +
@@ -195,8 +195,8 @@ namespace AzureCatalogSynchLib.APIClients
             string responseString = GetResponse(OfficeUrl, requestString, headers, OfficeUrl);
             List<Object> eventList = JsonConvert.DeserializeObject<GetCalendarResponse>(responseString)?.Events?.ToList() ?? new List<object>();
 
-            string deltaLink = JsonConvert.DeserializeObject<GetCalendarResponse>(responseString)?.deltaLink?.ToString() ?? null;
-            string nextLink = JsonConvert.DeserializeObject<GetCalendarResponse>(responseString)?.SkipLink?.ToString() ?? null;
+            string deltaLink = JsonConvert.DeserializeObject<GetCalendarResponse>(responseString)?.deltaLink;
+            string nextLink = JsonConvert.DeserializeObject<GetCalendarResponse>(responseString)?.SkipLink;
             if (!deltaLinks.ContainsKey(userId))
             {
                 deltaLinks.Add(userId, deltaLink);
@@ -240,8 +240,8 @@ namespace AzureCatalogSynchLib.APIClients
             string responseString = GetResponse(OfficeUrl, requestString, headers, OfficeUrl);
             List<Object> eventList = JsonConvert.DeserializeObject<GetCalendarResponse>(responseString)?.Events?.ToList() ?? new List<object>();
 
-            string deltaLink = JsonConvert.DeserializeObject<GetCalendarResponse>(responseString)?.deltaLink?.ToString() ?? null;
-            string nextLink = JsonConvert.DeserializeObject<GetCalendarResponse>(responseString)?.SkipLink?.ToString() ?? null;
+            string deltaLink = JsonConvert.DeserializeObject<GetCalendarResponse>(responseString)?.deltaLink;
+            string nextLink = JsonConvert.DeserializeObject<GetCalendarResponse>(responseString)?.SkipLink;
             if (!deltaLinks.ContainsKey(userId))
             {
                 deltaLinks.Add(userId, deltaLink);

@@ -58,7 +58,7 @@ namespace AzureCatalogSynchLib.APIClients
 			var response = GetResponse(requestUrl);
 			var users = JsonConvert.DeserializeObject<GetUserResponse>(response)?.Users?.ToList() ?? new List<dynamic>();
 			var filteredUsers = CheckIfMailEnabled(users);
-			var nextLink = JsonConvert.DeserializeObject<GetUserResponse>(response)?.NextLink ?? null;
+			var nextLink = JsonConvert.DeserializeObject<GetUserResponse>(response)?.NextLink;
 
 			_log.Debug($"{users.Count} new contacts received from graph.");
 
@@ -73,7 +73,7 @@ namespace AzureCatalogSynchLib.APIClients
 				if (newFilteredUsers.Count > 0)
 					filteredUsers.AddRange(newFilteredUsers);
 
-				nextLink = JsonConvert.DeserializeObject<GetUserResponse>(response)?.NextLink ?? null;
+				nextLink = JsonConvert.DeserializeObject<GetUserResponse>(response)?.NextLink;
 			}
 
 			_log.Debug($"{users.Count} contacts received from graph in total. {filteredUsers.Count} contacts mail enabled. " +
@@ -158,19 +158,19 @@ namespace AzureCatalogSynchLib.APIClients
 			_log.Debug($"Full sync - Getting calendar, path: {requestUrl}");
 			var response = GetResponse(requestUrl);
 			var events = JsonConvert.DeserializeObject<GetCalendarResponse>(response)?.Events?.ToList() ?? new List<dynamic>();
-			string deltaLink = JsonConvert.DeserializeObject<GetCalendarResponse>(response)?.deltaLink?.ToString() ?? null;
-			string skipLink = JsonConvert.DeserializeObject<GetCalendarResponse>(response)?.NextLink?.ToString() ?? null;
+			string deltaLink = JsonConvert.DeserializeObject<GetCalendarResponse>(response)?.deltaLink;
+			string nextLink = JsonConvert.DeserializeObject<GetCalendarResponse>(response)?.NextLink;
 
 			// A full fetch always overwrites the stored link, even with null when the response
-			// carried none; the pages behind a skip link then store the link of the last one.
+			// carried none; the pages behind a next link then store the link of the last one.
 			if (!deltaLinks.ContainsKey(userId))
 				deltaLinks.Add(userId, deltaLink);
 			else
 				deltaLinks[userId] = deltaLink;
 
 			_log.Debug("Retrieved " + events.Count.ToString() + " events for " + userId);
-			if (skipLink != null)
-				events.AddRange(GetUserCalendarDelta(userId, skipLink));
+			if (nextLink != null)
+				events.AddRange(GetUserCalendarDelta(userId, nextLink));
 
 			// This only warns; the events of every page are returned.
 			if(events.Count >= 200)
@@ -185,10 +185,10 @@ namespace AzureCatalogSynchLib.APIClients
 			_log.Debug($"Delta sync - Getting calendar, path: {requestUrl}");
 			var response = GetResponse(requestUrl);
 			var events = JsonConvert.DeserializeObject<GetCalendarResponse>(response)?.Events?.ToList() ?? new List<dynamic>();
-			string deltaLink = JsonConvert.DeserializeObject<GetCalendarResponse>(response)?.deltaLink?.ToString() ?? null;
-			string skipLink = JsonConvert.DeserializeObject<GetCalendarResponse>(response)?.NextLink?.ToString() ?? null;
+			string deltaLink = JsonConvert.DeserializeObject<GetCalendarResponse>(response)?.deltaLink;
+			string nextLink = JsonConvert.DeserializeObject<GetCalendarResponse>(response)?.NextLink;
 
-			// dont update links if the call was to a skiplink
+			// dont update links if the call was to a next link page
 			if (deltaLink != null)
 			{
 				if (!deltaLinks.ContainsKey(userId))
@@ -198,8 +198,8 @@ namespace AzureCatalogSynchLib.APIClients
 			}
 
 			_log.Debug("Retrieved " + events.Count.ToString() + " events for " + userId);
-			if (skipLink != null)
-				events.AddRange(GetUserCalendarDelta(userId, skipLink));
+			if (nextLink != null)
+				events.AddRange(GetUserCalendarDelta(userId, nextLink));
 
 			return events;
 		}
