@@ -76,7 +76,8 @@ namespace AzureCatalogSynchLib.Tests
                 events.Add(Event("E4", "Training", 4));
                 WriteData(events);
 
-                StubServer.WaitFor(() => !Catalogue().ContainsKey("E3"), "the delta synch");
+                // the stand-in logs a request after answering it, so the delete is waited for in its log too
+                StubServer.WaitFor(() => !Catalogue().ContainsKey("E3") && _stub.Count("POST /12345/catalog/calendars/delete") > 0, "the delta synch");
                 Assert.Equal(new Dictionary<string, string> { { "E1", "Customer call (moved)" }, { "E4", "Training" } }, Catalogue());
                 foreach (var method in new[] { "add", "update", "delete" })
                 {
